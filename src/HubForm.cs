@@ -1036,7 +1036,7 @@ internal sealed class HubForm : Form
     /// Accepts only the three zero-padded formats under the invariant culture. Anything else,
     /// including null or single-digit months, becomes DateTime.MinValue.
     /// </summary>
-    private static DateTime ParseUpdate(string value)
+    internal static DateTime ParseUpdate(string value)
     {
         DateTime parsed;
         return DateTime.TryParseExact(value, new[] { "yyyy.MM.dd", "yyyy-MM-dd", "yyyy/MM/dd" },
