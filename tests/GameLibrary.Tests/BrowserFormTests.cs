@@ -26,17 +26,17 @@ public class BrowserFormTests
             using (var form = new OnlineBrowserForm(catalog.Sources(), store, () => { asked++; return licensed; }, () => reloads++, null))
             {
                 form.Show();
-                Find<TextBox>(form, t => !t.ReadOnly).Text = "Foo";
+                TestUi.Find<TextBox>(form, t => !t.ReadOnly).Text = "Foo";
                 Button("搜索", form).PerformClick();
-                ListView results = Find<ListView>(form, l => l.AccessibleName == "搜索结果");
-                Wait(() => results.Items.Count == 2);
-                Label status = Find<Label>(form, l => l.AccessibleName == "状态");
+                ListView results = TestUi.Find<ListView>(form, l => l.AccessibleName == "搜索结果");
+                TestUi.Wait(() => results.Items.Count == 2);
+                Label status = TestUi.Find<Label>(form, l => l.AccessibleName == "状态");
                 Button download = Button("下载入库", form);
 
                 // Refused licence: nothing starts.
                 Choose(form, results, "Foo Game");
                 download.PerformClick();
-                Pump(300);
+                TestUi.Pump(300);
                 Assert.Equal(1, asked);
                 Assert.Empty(store.Load());
 
@@ -44,13 +44,13 @@ public class BrowserFormTests
                 licensed = true;
                 Choose(form, results, "Foo Broken");
                 download.PerformClick();
-                Wait(() => status.Text.StartsWith("下载失败"));
+                TestUi.Wait(() => status.Text.StartsWith("下载失败"));
                 Assert.True(download.Enabled);
                 Assert.Empty(store.Load());
 
                 Choose(form, results, "Foo Game");
                 download.PerformClick();
-                Wait(() => status.Text.StartsWith("已入库"));
+                TestUi.Wait(() => status.Text.StartsWith("已入库"));
                 GameInfo entry = store.Load().Single();
                 Assert.Equal("Foo Game", entry.Title);
                 Assert.Equal("fling", entry.SourceId);
@@ -72,10 +72,10 @@ public class BrowserFormTests
             using (var form = new OnlineBrowserForm(fling, new LibraryStore(catalog.Root), () => true, () => { }, "Foo"))
             {
                 form.Show();
-                ListView results = Find<ListView>(form, l => l.AccessibleName == "搜索结果");
-                Wait(() => results.Items.Count > 0);
+                ListView results = TestUi.Find<ListView>(form, l => l.AccessibleName == "搜索结果");
+                TestUi.Wait(() => results.Items.Count > 0);
                 Assert.Equal("Foo Game", results.Items.Cast<ListViewItem>().Single().Text);
-                Assert.False(Find<ComboBox>(form, c => true).Visible);
+                Assert.False(TestUi.Find<ComboBox>(form, c => true).Visible);
             }
         }
     }
@@ -97,12 +97,12 @@ public class BrowserFormTests
             using (var form = new UpdateBrowserForm(candidates, sources, store, () => true, () => reloads++))
             {
                 form.Show();
-                ListView list = Find<ListView>(form, l => l.AccessibleName == "更新结果");
+                ListView list = TestUi.Find<ListView>(form, l => l.AccessibleName == "更新结果");
                 Assert.Equal("有更新", list.Items[0].SubItems[5].Text);
                 Choose(form, list, "Foo Game");
                 Button("下载更新", form).PerformClick();
-                Label status = Find<Label>(form, l => l.AccessibleName == "状态");
-                Wait(() => status.Text.StartsWith("已更新"));
+                Label status = TestUi.Find<Label>(form, l => l.AccessibleName == "状态");
+                TestUi.Wait(() => status.Text.StartsWith("已更新"));
                 GameInfo entry = store.Load().Single();
                 Assert.Equal("v2", entry.Version);
                 Assert.Equal(new byte[] { 2, 2 }, File.ReadAllBytes(Path.Combine(catalog.Root, entry.RelativeExe)));
@@ -116,40 +116,12 @@ public class BrowserFormTests
     private static void Choose(Form form, ListView list, string title)
     {
         list.Items.Cast<ListViewItem>().Single(i => i.Text == title).Selected = true;
-        Pump(50);
-        Find<ListView>(form, l => l.AccessibleName == "文件").Items[0].Selected = true;
+        TestUi.Pump(50);
+        TestUi.Find<ListView>(form, l => l.AccessibleName == "文件").Items[0].Selected = true;
     }
 
     private static Button Button(string text, Form form)
     {
-        return Find<Button>(form, b => b.Text == text);
-    }
-
-    private static T Find<T>(Control parent, Func<T, bool> match) where T : Control
-    {
-        foreach (Control child in parent.Controls)
-        {
-            T found = child as T;
-            if (found != null && match(found)) return found;
-            found = Find(child, match);
-            if (found != null) return found;
-        }
-        return null;
-    }
-
-    private static void Wait(Func<bool> done)
-    {
-        Stopwatch clock = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(clock.Elapsed.TotalSeconds < 20, "timed out");
-            Pump(20);
-        }
-    }
-
-    private static void Pump(int milliseconds)
-    {
-        Stopwatch clock = Stopwatch.StartNew();
-        do { Application.DoEvents(); Thread.Sleep(5); } while (clock.ElapsedMilliseconds < milliseconds);
+        return TestUi.Find<Button>(form, b => b.Text == text);
     }
 }

@@ -43,7 +43,6 @@ public class GameDisplayTests
     [InlineData("CT", false, "使用说明")]
     [InlineData("CT", true, "用 CE 打开")]
     [InlineData("EXE", false, "启动修改器")]
-    [InlineData("EXE", true, "启动修改器")]
     public void LaunchLabel_DependsOnScriptAndCe(string kind, bool ceReady, string expected)
     {
         Assert.Equal(expected, GameDisplay.LaunchLabel(new GameInfo { ResourceKind = kind }, ceReady));

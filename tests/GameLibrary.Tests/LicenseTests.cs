@@ -75,7 +75,7 @@ public class LicenseTests
                 {
                     session.Changed += status => { seen.Add(status); raisedOn = Thread.CurrentThread.ManagedThreadId; };
                     session.RefreshInBackground();
-                    Pump(() => seen.Count > 0, TimeSpan.FromSeconds(20));
+                    TestUi.Wait(() => seen.Count > 0);
                     Assert.False(session.IsValid);
                 }
                 Assert.Single(seen);
@@ -86,23 +86,13 @@ public class LicenseTests
                 late.Changed += status => seen.Add(status);
                 late.RefreshInBackground();
                 late.Dispose();
-                Pump(() => false, TimeSpan.FromMilliseconds(500));
+                TestUi.Pump(500);
                 Assert.Single(seen);
             }
             finally
             {
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
-        }
-    }
-
-    private static void Pump(Func<bool> done, TimeSpan limit)
-    {
-        DateTime end = DateTime.UtcNow + limit;
-        while (!done() && DateTime.UtcNow < end)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
         }
     }
 
@@ -115,42 +105,23 @@ public class LicenseTests
         string refused = GameLicenseClient.ReasonText("invalid_card");
         bool clicked = false, shown = false;
         DateTime end = DateTime.UtcNow.AddSeconds(30);
-        bool result;
-        using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+        bool result = true;
+        TestUi.WhileOpen(() => result = LicenseActivationForm.EnsureActivated(null, client), form =>
         {
-            timer.Tick += delegate
+            if (!(form is LicenseActivationForm)) return false;
+            if (!clicked)
             {
-                LicenseActivationForm form = Application.OpenForms.OfType<LicenseActivationForm>().FirstOrDefault();
-                if (form == null || !form.Visible) return;
-                List<Control> controls = All(form);
-                if (!clicked)
-                {
-                    controls.OfType<TextBox>().Single().Text = card;
-                    controls.OfType<Button>().Single(b => b.Text == "激活").PerformClick();
-                    clicked = true;
-                }
-                else if (controls.OfType<Label>().Any(l => l.Text == refused) || DateTime.UtcNow > end)
-                {
-                    shown = controls.OfType<Label>().Any(l => l.Text == refused);
-                    timer.Stop();
-                    form.Close();
-                }
-            };
-            timer.Start();
-            result = LicenseActivationForm.EnsureActivated(null, client);
-        }
+                TestUi.Find<TextBox>(form, t => true).Text = card;
+                TestUi.Find<Button>(form, b => b.Text == "激活").PerformClick();
+                clicked = true;
+                return false;
+            }
+            shown = TestUi.Find<Label>(form, l => l.Text == refused) != null;
+            if (!shown && DateTime.UtcNow < end) return false;
+            form.Close();
+            return true;
+        });
         refusedShown = shown;
         return result;
-    }
-
-    private static List<Control> All(Control parent)
-    {
-        var found = new List<Control>();
-        foreach (Control child in parent.Controls)
-        {
-            found.Add(child);
-            found.AddRange(All(child));
-        }
-        return found;
     }
 }
