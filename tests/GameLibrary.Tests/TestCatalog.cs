@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using Lanrilia.Online;
 
-/// <summary>A fresh app root whose catalog-sources.json points both sources at a running CatalogServer.</summary>
+/// <summary>A fresh app root whose catalog-sources.json points both shipped sources at a running CatalogServer.</summary>
 internal sealed class TestCatalog : IDisposable
 {
     public readonly string Root;
@@ -17,13 +17,11 @@ internal sealed class TestCatalog : IDisposable
         Root = TestPaths.NewFolder();
         Data = TestPaths.NewFolder();
         Server = new CatalogServer(Data, TestPaths.FreePort());
-        File.WriteAllText(Path.Combine(Root, "library.json"), "[]");
-        var sources = new[]
-        {
-            new { Id = "fling", Name = "FLiNG Trainer（普通版 EXE / ZIP）", HomePage = "https://flingtrainer.com/", SearchUrl = Server.BaseUrl + "fling/search" },
-            new { Id = "fearless", Name = "FearLess Cheat Engine（脚本版 CT）", HomePage = "https://fearlessrevolution.com/", SearchUrl = Server.BaseUrl + "fearless/search" }
-        };
-        File.WriteAllText(Path.Combine(Root, "catalog-sources.json"), new JavaScriptSerializer().Serialize(sources));
+        // The program's own shipped files, with the sources' placeholder host pointed at the stand-in.
+        string shipped = AppDomain.CurrentDomain.BaseDirectory;
+        File.Copy(Path.Combine(shipped, "library.json"), Path.Combine(Root, "library.json"));
+        File.WriteAllText(Path.Combine(Root, "catalog-sources.json"),
+            File.ReadAllText(Path.Combine(shipped, "catalog-sources.json")).Replace("https://catalog.example/", Server.BaseUrl));
     }
 
     public CatalogFile AddFile(string sourceId, string name, string kind, byte[] content)
