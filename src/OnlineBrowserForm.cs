@@ -106,7 +106,7 @@ internal sealed class OnlineBrowserForm : CatalogBrowserForm
                 }
                 list.EndUpdate();
                 Display(null);
-                status.Text = source.Name + " · 第 " + page + " 页 · " + result.Items.Count + " 条" + (string.IsNullOrEmpty(result.Notice) ? "" : " · " + result.Notice);
+                status.Text = source.Name + " · " + (string.IsNullOrEmpty(result.Notice) ? "第 " + page + " 页 · " + result.Items.Count + " 条" : result.Notice);
             });
         });
     }
