@@ -56,13 +56,11 @@ public class ProgramTests
     }
 
     [Fact]
-    public void CeSetupFindsTheInstalledProgramBesideTheInstallerAndConfirmsIt()
+    public void CeSetupFindsTheCurrentProgramConfirmsItAndRefusesItOnceRemoved()
     {
-        string folder = TestPaths.NewFolder();
-        string installer = Path.Combine(folder, "CheatEngine75.exe"), program = Path.Combine(folder, "cheatengine-x86_64.exe");
-        File.WriteAllText(installer, "");
+        string program = Path.Combine(TestPaths.NewFolder(), "cheatengine-x86_64.exe");
         File.WriteAllText(program, "");
-        using (var form = new CeSetupForm(installer))
+        using (var form = new CeSetupForm(program))
         {
             form.Show();
             Button use = TestUi.Find<Button>(form, b => b.Text == "确认使用 CE");
@@ -71,10 +69,21 @@ public class ProgramTests
             Assert.Equal(DialogResult.OK, form.DialogResult);
             Assert.Equal(program, form.SelectedPath);
         }
+        using (var form = new CeSetupForm(program))
+        {
+            form.Show();
+            Button use = TestUi.Find<Button>(form, b => b.Text == "确认使用 CE");
+            TestUi.Wait(() => use.Enabled);
+            File.Delete(program);
+            use.PerformClick();
+            Assert.NotEqual(DialogResult.OK, form.DialogResult);
+            Assert.Null(form.SelectedPath);
+            Assert.False(use.Enabled);
+        }
     }
 
     [Fact]
-    public void SupportContactShowsTheFirstContactOfTheFileBesideTheProgram()
+    public void SupportContactShowsTheFirstContactAndFallsBackOnAnInvalidFile()
     {
         string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "support-contact.json");
         Assert.Equal("购买卡密 / 激活咨询 / 售后", SupportContact.Summary);
@@ -82,8 +91,16 @@ public class ProgramTests
         {
             File.WriteAllText(path, "{\"contacts\":[{\"label\":\"微信\",\"value\":\" lanrilia \"}],\"note\":\"\"}");
             Assert.Equal("微信：lanrilia", SupportContact.Summary);
-            File.WriteAllText(path, "{\"contacts\":[{\"label\":\"微信\",\"value\":\"a\\nb\"}]}");
-            Assert.Equal("购买卡密 / 激活咨询 / 售后", SupportContact.Summary);
+            foreach (string refused in new[]
+            {
+                "{\"contacts\":[{\"label\":\"微信\",\"value\":\"a\\nb\"}]}",
+                "{\"contacts\":[" + string.Join(",", Enumerable.Repeat("{\"label\":\"QQ\",\"value\":\"1\"}", 6)) + "]}",
+                "{\"contacts\":[{\"label\":\"QQ\",\"value\":\"1\"}],\"padding\":\"" + new string('中', 5000) + "\"}" + new string(' ', 2000),
+            })
+            {
+                File.WriteAllText(path, refused);
+                Assert.Equal("购买卡密 / 激活咨询 / 售后", SupportContact.Summary);
+            }
         }
         finally
         {
