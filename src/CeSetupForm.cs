@@ -16,7 +16,7 @@ internal sealed class CeSetupForm : System.Windows.Forms.Form {
   MinimumSize=new System.Drawing.Size(700,640); MinimizeBox=false; MaximizeBox=false;
   BackColor=Palette.Canvas; ForeColor=Palette.Ink; Font=fonts.Get(9,false); AutoScaleMode=System.Windows.Forms.AutoScaleMode.Dpi;
   string icon=System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory,"Assets","Library.ico");
-  if(System.IO.File.Exists(icon))try{Icon=new System.Drawing.Icon(icon);}catch{}
+  if(System.IO.File.Exists(icon))try{var iconFile=new System.Drawing.Icon(icon); Icon=iconFile; Disposed+=delegate{iconFile.Dispose();};}catch{}
   var root=new System.Windows.Forms.TableLayoutPanel{Dock=System.Windows.Forms.DockStyle.Fill,Padding=new System.Windows.Forms.Padding(24),ColumnCount=1,RowCount=6};
   root.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent,100));
   root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute,42)); root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute,42));
@@ -129,8 +129,8 @@ internal static class SupportContact {
   form.BackColor=Palette.Canvas; form.ForeColor=Palette.Ink; form.Font=fonts.Get(9,false);
   // The owner is only an IWin32Window, so its icon is used only when the owner is a Form that has
   // one. Otherwise the icon file is loaded, and a failed load leaves the default icon.
-  var parentForm=owner as System.Windows.Forms.Form; if(parentForm!=null && parentForm.Icon!=null)form.Icon=(System.Drawing.Icon)parentForm.Icon.Clone();
-  else { string icon=System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory,"Assets","Library.ico"); try{ if(System.IO.File.Exists(icon))form.Icon=new System.Drawing.Icon(icon); }catch(System.IO.IOException){}catch(System.ArgumentException){}catch(System.UnauthorizedAccessException){} }
+  var parentForm=owner as System.Windows.Forms.Form; if(parentForm!=null && parentForm.Icon!=null){var iconCopy=(System.Drawing.Icon)parentForm.Icon.Clone(); form.Icon=iconCopy; form.Disposed+=delegate{iconCopy.Dispose();};}
+  else { string icon=System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory,"Assets","Library.ico"); try{ if(System.IO.File.Exists(icon)){var iconFile=new System.Drawing.Icon(icon); form.Icon=iconFile; form.Disposed+=delegate{iconFile.Dispose();};} }catch(System.IO.IOException){}catch(System.ArgumentException){}catch(System.UnauthorizedAccessException){} }
   var root=new System.Windows.Forms.TableLayoutPanel{Dock=System.Windows.Forms.DockStyle.Fill,Padding=new System.Windows.Forms.Padding(24),ColumnCount=1,RowCount=5};
   root.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent,100)); root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute,38));
   root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute,42)); root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent,100));

@@ -503,7 +503,7 @@ internal sealed class HubForm : Form
             dialog.BackColor = Palette.Canvas; dialog.Font = fonts.Get(9f);
             dialog.ForeColor = Palette.Ink;
             // Each dialog gets its own copy of the main window's icon.
-            if (Icon != null) dialog.Icon = (Icon)Icon.Clone();
+            if (Icon != null) { var iconCopy = (Icon)Icon.Clone(); dialog.Icon = iconCopy; dialog.Disposed += delegate { iconCopy.Dispose(); }; }
             var root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(26), ColumnCount = 1, RowCount = 3 };
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
             root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
@@ -659,8 +659,9 @@ internal sealed class HubForm : Form
         if (closing || IsDisposed) return;
         try
         {
+            var loaded = libraryStore.Load();
             games.Clear();
-            games.AddRange(libraryStore.Load());
+            games.AddRange(loaded);
             countLabel.Text = games.Count.ToString("00") + "  条";
             RefreshCards();
         }
@@ -676,7 +677,7 @@ internal sealed class HubForm : Form
         using (var form = new OnlineBrowserForm(EnabledSources(), libraryStore,
             (Func<bool>)EnsureLicenseForLaunch, ReloadLibrary, null))
         {
-            if (Icon != null) form.Icon = (Icon)Icon.Clone();
+            if (Icon != null) { var iconCopy = (Icon)Icon.Clone(); form.Icon = iconCopy; form.Disposed += delegate { iconCopy.Dispose(); }; }
             form.ShowDialog(this);
         }
         // Reloads again after the dialog closes, even if the dialog already called ReloadLibrary.
@@ -708,7 +709,7 @@ internal sealed class HubForm : Form
         using (var form = new OnlineBrowserForm(new List<Lanrilia.Online.ITrainerSource> { fling },
             libraryStore, (Func<bool>)EnsureLicenseForLaunch, ReloadLibrary, name))
         {
-            if (Icon != null) form.Icon = (Icon)Icon.Clone();
+            if (Icon != null) { var iconCopy = (Icon)Icon.Clone(); form.Icon = iconCopy; form.Disposed += delegate { iconCopy.Dispose(); }; }
             form.ShowDialog(this);
         }
         ReloadLibrary();
@@ -722,7 +723,7 @@ internal sealed class HubForm : Form
     {
         using (var form = new SourcesForm(appRoot, sourceProviders, sourceSettings, onlineSettings))
         {
-            if (Icon != null) form.Icon = (Icon)Icon.Clone();
+            if (Icon != null) { var iconCopy = (Icon)Icon.Clone(); form.Icon = iconCopy; form.Disposed += delegate { iconCopy.Dispose(); }; }
             form.ShowDialog(this);
         }
         UpdateLicenseIndicator(licenseClient.Status());
@@ -852,7 +853,7 @@ internal sealed class HubForm : Form
                     using (var form = new UpdateBrowserForm(candidates, providers, libraryStore,
                         (Func<bool>)EnsureLicenseForLaunch, ReloadLibrary))
                     {
-                        if (Icon != null) form.Icon = (Icon)Icon.Clone();
+                        if (Icon != null) { var iconCopy = (Icon)Icon.Clone(); form.Icon = iconCopy; form.Disposed += delegate { iconCopy.Dispose(); }; }
                         form.ShowDialog(this);
                     }
                     ReloadLibrary();
@@ -943,7 +944,7 @@ internal sealed class HubForm : Form
             dialog.MinimizeBox = false; dialog.MaximizeBox = false;
             dialog.BackColor = Palette.Canvas; dialog.Font = fonts.Get(9f);
             dialog.ForeColor = Palette.Ink;
-            if (Icon != null) dialog.Icon = (Icon)Icon.Clone();
+            if (Icon != null) { var iconCopy = (Icon)Icon.Clone(); dialog.Icon = iconCopy; dialog.Disposed += delegate { iconCopy.Dispose(); }; }
             var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(24), ColumnCount = 1, RowCount = 6 };
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             foreach (int height in new[] { 44, 102, 51, 48, 66, 38 }) layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height));

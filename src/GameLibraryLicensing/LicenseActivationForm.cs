@@ -53,7 +53,7 @@ namespace GameLibraryLicensing
       string icon = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", "Library.ico");
       if (File.Exists(icon))
       {
-        try { Icon = new Icon(icon); }
+        try { Icon iconFile = new Icon(icon); Icon = iconFile; Disposed += delegate { iconFile.Dispose(); }; }
         catch { }
       }
 
