@@ -675,7 +675,7 @@ internal sealed class HubForm : Form
     {
         if (!EnsureLicenseForLaunch()) return;
         using (var form = new OnlineBrowserForm(EnabledSources(), libraryStore,
-            (Func<bool>)EnsureLicenseForLaunch, ReloadLibrary, null))
+            EnsureLicenseForLaunch, ReloadLibrary, null))
         {
             if (Icon != null) { var iconCopy = (Icon)Icon.Clone(); form.Icon = iconCopy; form.Disposed += delegate { iconCopy.Dispose(); }; }
             form.ShowDialog(this);
@@ -707,7 +707,7 @@ internal sealed class HubForm : Form
         name = Regex.Replace(name, @"\s*(?:Trainer|修改器|普通版|脚本版)\s*$", "", RegexOptions.IgnoreCase).Trim();
         if (string.IsNullOrWhiteSpace(name)) name = game.Title ?? "";
         using (var form = new OnlineBrowserForm(new List<Lanrilia.Online.ITrainerSource> { fling },
-            libraryStore, (Func<bool>)EnsureLicenseForLaunch, ReloadLibrary, name))
+            libraryStore, EnsureLicenseForLaunch, ReloadLibrary, name))
         {
             if (Icon != null) { var iconCopy = (Icon)Icon.Clone(); form.Icon = iconCopy; form.Disposed += delegate { iconCopy.Dispose(); }; }
             form.ShowDialog(this);
@@ -851,7 +851,7 @@ internal sealed class HubForm : Form
                 if (showResults && !closing)
                 {
                     using (var form = new UpdateBrowserForm(candidates, providers, libraryStore,
-                        (Func<bool>)EnsureLicenseForLaunch, ReloadLibrary))
+                        EnsureLicenseForLaunch, ReloadLibrary))
                     {
                         if (Icon != null) { var iconCopy = (Icon)Icon.Clone(); form.Icon = iconCopy; form.Disposed += delegate { iconCopy.Dispose(); }; }
                         form.ShowDialog(this);
